@@ -108,7 +108,8 @@ namespace it.dratefen.vpnbox.service
                         PipeOptions.Asynchronous,
                         65536,
                         65536,
-                        PipeSecurityFactory.CreateBrokerSecurity());
+                        //  Fuori da Windows (Mono) una PipeSecurity non e' supportata.
+                        Environment.OSVersion.Platform == PlatformID.Win32NT ? PipeSecurityFactory.CreateBrokerSecurity() : null);
 
                     pipe.WaitForConnection();
 

@@ -196,7 +196,7 @@ namespace it.dratefen.vpnbox.service
 
                 stopping = false;
                 Ip = "0.0.0.0";
-                // The state is reset directly, without publishing, so the Connecting published
+                // The state is reset directly, without publishing, so the Starting published
                 // after Start always differs from it and goes out.
                 lock (stateSync)
                 {
@@ -225,7 +225,7 @@ namespace it.dratefen.vpnbox.service
             // The log line and the state change are published after sync is released, so
             // subscriber code never runs under the supervisor lock.
             PublishLog($"openvpn.exe avviato su adapter \"{dev}\" (slot {Slot})");
-            PublishState(TunnelState.Connecting);
+            PublishState(TunnelState.Starting);
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace it.dratefen.vpnbox.service
         public void Restart()
         {
             // While this is set, Watch reports the old process's exit as Reconnecting instead of
-            // Disconnected or Error.
+            // Disconnected or Failed.
             restarting = true;
             try
             {
@@ -397,7 +397,7 @@ namespace it.dratefen.vpnbox.service
             }
             else if (OpenVpnLogParser.IsConnectRetry(line))
             {
-                PublishState(TunnelState.Retry);
+                PublishState(TunnelState.ConnectRetry);
             }
         }
 
@@ -456,15 +456,15 @@ namespace it.dratefen.vpnbox.service
                     // A non-zero exit code counts as an error only when no Stop was requested. An
                     // exit caused by Stop is reported as Disconnected whatever its code.
                     bool error = !stopping && p.ExitCode != 0;
-                    PublishState(error ? TunnelState.Error : TunnelState.Disconnected);
+                    PublishState(error ? TunnelState.Failed : TunnelState.Disconnected);
                 }
             }
             catch (Exception e)
             {
-                // If waiting or reading the exit code fails, the tunnel is reported as Error. The
+                // If waiting or reading the exit code fails, the tunnel is reported as Failed. The
                 // finally block still releases the resources.
                 Logger.Add(LogLevel.WARN, $"Watch tunnel {Slot} [{e.Message}]", e);
-                PublishState(TunnelState.Error);
+                PublishState(TunnelState.Failed);
             }
             finally
             {

@@ -1,0 +1,60 @@
+using System;
+using System.Text;
+
+namespace it.dratefen.logger
+{
+    /// <summary>Livello di una riga di log. INFORMATION e WARNING sono altri nomi di INFO e WARN.</summary>
+    public enum LogLevel
+    {
+        TRACE,
+        INFO,
+        WARN,
+        ERROR,
+        INFORMATION = INFO,
+        WARNING = WARN,
+    }
+
+    /// <summary>
+    /// Log del processo: ogni riga ha data, ora e livello, resta in memoria fino a
+    /// <see cref="Clear"/> (chi la scarica su file la legge con <see cref="ToText"/>)
+    /// e va anche sulla console. Thread-safe.
+    /// </summary>
+    public static class Logger
+    {
+        //  Un nome per livello: i sinonimi non devono cambiare la riga.
+        private static readonly string[] LEVEL_NAMES = { "TRACE", "INFO", "WARN", "ERROR" };
+
+        private static readonly object sync = new object();
+        private static readonly StringBuilder lines = new StringBuilder();
+
+        public static void Add(LogLevel level, string text, Exception exception = null)
+        {
+            string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + LEVEL_NAMES[(int)level] + "] " + text;
+            if (exception != null)
+            {
+                line += " | " + exception.Message;
+            }
+            lock (sync)
+            {
+                lines.Append(line).Append(Environment.NewLine);
+                Console.WriteLine(line);
+            }
+        }
+
+        public static string ToText()
+        {
+            lock (sync)
+            {
+                return lines.ToString();
+            }
+        }
+
+        public static void Clear()
+        {
+            lock (sync)
+            {
+                lines.Clear();
+            }
+        }
+    }
+}
