@@ -22,7 +22,7 @@ namespace it.dratefen.vpnbox.tests
 
         public Broker(BrokerConfig config = null)
         {
-            Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Path.GetTempPath(), "garnenia-" + Guid.NewGuid().ToString("N")));
+            NewProgramData();
             ConfigStore.EnsureLayout();
             if (config != null)
             {
@@ -40,6 +40,15 @@ namespace it.dratefen.vpnbox.tests
         public void Dispose()
         {
             server.Stop();
+        }
+
+        /// <summary>Una cartella nuova come ProgramData, anche per i processi figli.</summary>
+        public static string NewProgramData()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "garnenia-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            Environment.SetEnvironmentVariable("ProgramData", data);
+            return data;
         }
 
         public static TunnelProfile Profile(string conf)

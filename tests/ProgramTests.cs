@@ -24,9 +24,7 @@ namespace it.dratefen.vpnbox.tests
         [Fact]
         public void ServiceInstallsRunsUninstallsAndRemovesItsAdapters()
         {
-            string data = Path.Combine(Path.GetTempPath(), "garnenia-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
-            Environment.SetEnvironmentVariable("ProgramData", data);
+            string data = Broker.NewProgramData();
 
             Assert.Equal(0, Run("mono", "\"" + EXE + "\" --install"));
             Assert.Equal(0, Run("mono-service", "-l:\"" + Path.Combine(data, "GarneNia.lock") + "\" \"" + EXE + "\""));

@@ -88,7 +88,7 @@ namespace it.dratefen.vpnbox.tests
 
             string[] lines = Encoding.UTF8.GetString(pipe.ToArray()).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(2002, lines.Length);
-            Assert.DoesNotContain("riga 2000", lines[1999]);
+            Assert.DoesNotContain(lines, line => line.Contains("riga 2000"));
             Assert.Contains("Connected", lines[2000]);
             Assert.Contains("\"id\":\"7\"", lines[2001]);
         }
@@ -96,7 +96,7 @@ namespace it.dratefen.vpnbox.tests
         [Fact]
         public void ServiceLogRotatesAFullFile()
         {
-            Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Path.GetTempPath(), "garnenia-" + Guid.NewGuid().ToString("N")));
+            Broker.NewProgramData();
             ConfigStore.EnsureLayout();
             File.WriteAllText(ServiceLog.File(), new string('x', 4194304));
             Logger.Add(LogLevel.INFORMATION, "dopo la rotazione");
