@@ -1,4 +1,4 @@
-using System.Linq;
+using System.IO;
 using it.dratefen.vpnbox.ipc;
 using it.dratefen.vpnbox.service;
 using Xunit;
@@ -7,13 +7,14 @@ namespace it.dratefen.vpnbox.tests
 {
     public class BrokerTests
     {
-        private const string CONF = "client\nifconfig 10.8.0.6 255.255.255.0\n";
+        private const string CONF = "client\nup /tmp/run.sh\nifconfig 10.8.0.6 255.255.255.0\n";
 
         private static TunnelProfile Office()
         {
             TunnelProfile profile = Broker.Profile(CONF);
             profile.Host = "vpn.example.test";
             profile.Port = "1194";
+            profile.Ca = "CA";
             return profile;
         }
 
@@ -57,6 +58,9 @@ namespace it.dratefen.vpnbox.tests
                 Assert.NotNull(alice.WaitState(TunnelState.Starting));
                 Assert.Equal("10.8.0.6", alice.WaitState(TunnelState.Connected)?.Ip);
                 Assert.Contains(alice.Events(), e => e.Command == Ipc.EVENT_LOG && e.Line.Contains("UDP link remote: [AF_INET]vpn.example.test:1194"));
+                string written = File.ReadAllText(ConfigStore.OvpnFile(TunnelSlot.User));
+                Assert.DoesNotContain("up /tmp/run.sh", written);
+                Assert.Contains("<ca>\nCA\n</ca>\n", written);
 
                 IpcMessage status = bob.Send(Ipc.GET_STATUS, "User");
                 Assert.Equal("Connected", status.State);
