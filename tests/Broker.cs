@@ -56,10 +56,10 @@ namespace it.dratefen.vpnbox.tests
             return new TunnelProfile { Id = "test.ovpn", Conf = conf };
         }
 
-        /// <summary>Vero entro 20 s.</summary>
-        public static bool Until(Func<bool> condition)
+        /// <summary>Vero entro ms (20 s).</summary>
+        public static bool Until(Func<bool> condition, int ms = 20000)
         {
-            for (int waited = 0; waited < 20000; waited += 100)
+            for (int waited = 0; waited < ms; waited += 100)
             {
                 if (condition())
                 {

@@ -44,6 +44,10 @@ namespace it.dratefen.vpnbox.tests
 
                 Assert.True(alice.Send(Ipc.DETACH, owner: "alice").Ok);
                 Assert.True(bob.Send(Ipc.ATTACH, owner: "bob").Ok);
+
+                //  Chi cade senza DETACH lascia il lease.
+                bob.Dispose();
+                Assert.True(Broker.Until(() => alice.Send(Ipc.ATTACH, owner: "alice").Ok));
             }
         }
 
@@ -101,6 +105,15 @@ namespace it.dratefen.vpnbox.tests
                 //  Il profilo si cancella dopo la fine del processo.
                 Assert.True(Broker.Until(() => !ConfigStore.HasProfile(TunnelSlot.Service)));
                 Assert.False(watcher.Send(Ipc.GET_STATUS, "Service").Flag);
+
+                //  Chi ha avviato e fermato lo slot, andandosene, non chiude il tunnel avviato da un altro.
+                using (Client client = new Client())
+                {
+                    client.Send(Ipc.START_TUNNEL, "Service", Office());
+                    client.Send(Ipc.STOP_TUNNEL, "Service");
+                    Assert.True(watcher.Send(Ipc.START_TUNNEL, "Service", Office(), "bob").Ok);
+                }
+                Assert.False(Broker.Until(() => !watcher.Send(Ipc.GET_STATUS, "Service").Flag, 5000));
             }
         }
 

@@ -27,6 +27,7 @@ namespace it.dratefen.vpnbox.tests
             string data = Broker.NewProgramData();
 
             Assert.Equal(0, Run("mono", "\"" + EXE + "\" --install"));
+            Assert.Matches("binPath= \"[^\"]+\" start= auto", File.ReadAllText(Path.Combine(data, "sc-services")));
             Assert.Equal(0, Run("mono-service", "-l:\"" + Path.Combine(data, "GarneNia.lock") + "\" \"" + EXE + "\""));
             Assert.True(Broker.Until(() =>
             {

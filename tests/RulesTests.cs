@@ -15,6 +15,7 @@ namespace it.dratefen.vpnbox.tests
         public void SanitizerDropsWhatTheBrokerSetsAndKeepsTheRest()
         {
             string conf = "client\r\nup /tmp/run.sh\n--log-append x.log\nmanagement-hold\ndev-node Ethernet\n"
+                          + "\"up\" /tmp/run.sh\n'--plugin' x.dll\nengine dynamic\npkcs11-providers x.dll\n"
                           + "# log nei commenti\nremote vpn.example.test 1194\n<ca>\nlog dentro il blocco\n</ca>\n";
             string result = OvpnConfigSanitizer.Sanitize(conf, "test.ovpn");
             Assert.Equal("client\n# log nei commenti\nremote vpn.example.test 1194\n<ca>\nlog dentro il blocco\n</ca>\n\n", result);

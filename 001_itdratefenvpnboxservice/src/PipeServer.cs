@@ -26,9 +26,14 @@ namespace it.dratefen.vpnbox.service
         private Thread acceptor;
         private DateTime lastAcceptError = DateTime.MinValue;
 
-        //  Chi guida attualmente il tunnel: ATTACH lo prende, DETACH lo rilascia.
+        //  Chi guida attualmente il tunnel: ATTACH lo prende, DETACH (o la caduta della
+        //  connessione che l'ha preso) lo rilascia.
         //  Il controllo non e' sicurezza: c'e' l'ACL sul pipe.
         private string leaseOwner = null;
+        private Action<IpcMessage> leaseConnection = null;
+
+        //  Per slot, la connessione che ha avviato il tunnel in corso.
+        private readonly Dictionary<TunnelSlot, Action<IpcMessage>> starters = new Dictionary<TunnelSlot, Action<IpcMessage>>();
 
         public void Start()
         {
@@ -218,6 +223,15 @@ namespace it.dratefen.vpnbox.service
                 //  Prima del Dispose: perche' lo scrittore scrive anche lui sul pipe.
                 outbound.Stop();
 
+                lock (this.sync)
+                {
+                    if (forward != null && this.leaseConnection == forward)
+                    {
+                        this.leaseOwner = null;
+                        this.leaseConnection = null;
+                    }
+                }
+
                 //  Un tunnel volatile non resta acceso senza il client che l'ha avviato.
                 //  Con il persistente non succede perche' lui e' condiviso.
                 if (subscribedSlot.HasValue && subscribedSlot.Value != TunnelSlot.Persistent)
@@ -225,7 +239,12 @@ namespace it.dratefen.vpnbox.service
                     try
                     {
                         TunnelSupervisor orphan = this.Supervisor(subscribedSlot.Value);
-                        if (orphan.Running)
+                        Action<IpcMessage> starter;
+                        lock (this.sync)
+                        {
+                            this.starters.TryGetValue(subscribedSlot.Value, out starter);
+                        }
+                        if (orphan.Running && starter == forward)
                         {
                             Logger.Add(LogLevel.WARNING, "BROKER: connessione persa, chiusura del tunnel " + subscribedSlot.Value, null);
                             orphan.Stop(true);
@@ -278,6 +297,7 @@ namespace it.dratefen.vpnbox.service
                                 return busy;
                             }
                             this.leaseOwner = request.Text;
+                            this.leaseConnection = forward;
                         }
                         return IpcMessage.Success(request.Id);
 
@@ -309,6 +329,10 @@ namespace it.dratefen.vpnbox.service
                         }
                         supervisor.Owner = request.Text;
                         supervisor.Start(request.Profile);
+                        lock (this.sync)
+                        {
+                            this.starters[slot] = forward;
+                        }
                         return IpcMessage.Success(request.Id);
                     }
 

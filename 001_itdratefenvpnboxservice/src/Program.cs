@@ -13,7 +13,9 @@ namespace it.dratefen.vpnbox.service
             switch (mode)
             {
                 case "--install":
-                    return Run("sc", "create " + GarneNia.SERVICE_NAME + " binPath= \"" + Process.GetCurrentProcess().MainModule.FileName + "\" start= auto DisplayName= \"GarneNia\"");
+                    //  Il percorso resta tra virgolette anche per sc: con uno spazio non quotato
+                    //  Windows proverebbe ad avviare prima un eseguibile troncato.
+                    return Run("sc", "create " + GarneNia.SERVICE_NAME + " binPath= \"\\\"" + Process.GetCurrentProcess().MainModule.FileName + "\\\"\" start= auto DisplayName= \"GarneNia\"");
                 case "--uninstall":
                     Run("sc", "stop " + GarneNia.SERVICE_NAME);
                     return Run("sc", "delete " + GarneNia.SERVICE_NAME);

@@ -64,12 +64,15 @@ namespace it.dratefen.vpnbox.service
                     {
                         return;
                     }
-                    Logger.Clear();
-                }
+                    //  Solo il testo letto: una riga aggiunta nel frattempo resta per il prossimo giro.
+                    Logger.Clear(text.Length);
 
-                System.IO.Directory.CreateDirectory(ConfigStore.LogsDir());
-                Rotate();
-                System.IO.File.AppendAllText(File(), text, Encoding.UTF8);
+                    //  Sotto lo stesso lock: un giro del timer ancora in corso a Stop
+                    //  non ruota ne' scrive il file insieme a questo.
+                    System.IO.Directory.CreateDirectory(ConfigStore.LogsDir());
+                    Rotate();
+                    System.IO.File.AppendAllText(File(), text, Encoding.UTF8);
+                }
             }
             catch
             {

@@ -196,11 +196,12 @@ namespace it.dratefen.vpnbox.service
 
                 stopping = false;
                 Ip = "0.0.0.0";
-                // The state is reset directly, without publishing, so the Starting published
-                // after Start always differs from it and goes out.
+                // Lo stato diventa Starting qui, prima che processo e tailer partano: una riga
+                // letta subito (Connected) o un'uscita immediata non vengono poi riportate a
+                // Starting. L'evento esce dopo il lock.
                 lock (stateSync)
                 {
-                    State = TunnelState.Idle;
+                    State = TunnelState.Starting;
                 }
 
                 job = new JobObject();
@@ -225,7 +226,7 @@ namespace it.dratefen.vpnbox.service
             // The log line and the state change are published after sync is released, so
             // subscriber code never runs under the supervisor lock.
             PublishLog($"openvpn.exe avviato su adapter \"{dev}\" (slot {Slot})");
-            PublishState(TunnelState.Starting);
+            Publish(IpcMessage.StateEvent(Slot.ToString(), TunnelState.Starting, Ip));
         }
 
         /// <summary>
@@ -447,6 +448,15 @@ namespace it.dratefen.vpnbox.service
                 // by a newer run is left alone.
                 StopTailerIfOwner(p);
                 PublishLog($"openvpn.exe terminato (exit {p.ExitCode})");
+                lock (sync)
+                {
+                    // E' gia' partito un processo nuovo (Restart, o Start dopo Stop): il suo
+                    // stato non e' di questo processo.
+                    if (process != p)
+                    {
+                        return;
+                    }
+                }
                 if (restarting)
                 {
                     PublishState(TunnelState.Reconnecting);
@@ -497,6 +507,7 @@ namespace it.dratefen.vpnbox.service
                 {
                     t.Stop();
                 }
+                p.Dispose();
             }
         }
     }

@@ -7,7 +7,7 @@ namespace it.dratefen.vpnbox.ipc
 {
     /// <summary>
     /// Sanitizzazione dei file .ovpn importati: scarta le direttive che eseguono
-    /// script, includono altri file, scrivono file (log, stato, pid) o cambiano
+    /// script, caricano librerie, includono altri file, scrivono file (log, stato, pid) o cambiano
     /// processo e canale di management; rimuove quelle
     /// legate alla macchina (user, group, dev-node, comp-noadapt). I blocchi
     /// &lt;tag&gt; ... &lt;/tag&gt; e tutto il resto passano invariati.
@@ -23,6 +23,7 @@ namespace it.dratefen.vpnbox.ipc
             "learn-address", "auth-user-pass-verify", "plugin", "script-security",
             "log", "log-append", "daemon", "service", "cd", "chroot",
             "status", "writepid", "config", "replay-persist",
+            "engine", "providers", "pkcs11-providers",
         };
 
         private static readonly HashSet<string> REMOVED = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -92,6 +93,12 @@ namespace it.dratefen.vpnbox.ipc
             }
             int sep = t.IndexOfAny(new char[] { ' ', '\t' });
             string d = sep < 0 ? t : t.Substring(0, sep);
+            //  Un nome tra virgolette e' lo stesso nome: OpenVPN le toglie.
+            if (t[0] == '"' || t[0] == '\'')
+            {
+                int end = t.IndexOf(t[0], 1);
+                d = end < 0 ? t.Substring(1) : t.Substring(1, end - 1);
+            }
             return d.StartsWith("--") ? d.Substring(2) : d;
         }
     }

@@ -16,7 +16,8 @@ namespace it.dratefen.logger
 
     /// <summary>
     /// Log del processo: ogni riga ha data, ora e livello, resta in memoria fino a
-    /// <see cref="Clear"/> (chi la scarica su file la legge con <see cref="ToText"/>)
+    /// <see cref="Clear"/> (chi la scarica su file la legge con <see cref="ToText"/>
+    /// e poi toglie solo il testo letto)
     /// e va anche sulla console. Thread-safe.
     /// </summary>
     public static class Logger
@@ -49,11 +50,11 @@ namespace it.dratefen.logger
             }
         }
 
-        public static void Clear()
+        public static void Clear(int length)
         {
             lock (sync)
             {
-                lines.Clear();
+                lines.Remove(0, length);
             }
         }
     }
