@@ -225,7 +225,7 @@ namespace it.dratefen.vpnbox.service
 
                 lock (this.sync)
                 {
-                    if (forward != null && this.leaseConnection == forward)
+                    if (this.leaseConnection == forward)
                     {
                         this.leaseOwner = null;
                         this.leaseConnection = null;
