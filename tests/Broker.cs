@@ -40,6 +40,29 @@ namespace it.dratefen.vpnbox.tests
         public void Dispose()
         {
             server.Stop();
+            Closed();
+        }
+
+        /// <summary>Vero quando nessuno ascolta piu' sul pipe. Fuori da Windows il socket
+        /// di un broker fermato resta finche' le sue connessioni non sono chiuse, e
+        /// prenderebbe quelle del broker seguente.</summary>
+        public static bool Closed()
+        {
+            return Until(() =>
+            {
+                try
+                {
+                    using (NamedPipeClientStream probe = new NamedPipeClientStream(".", Ipc.PIPE_NAME, PipeDirection.InOut))
+                    {
+                        probe.Connect(100);
+                    }
+                    return false;
+                }
+                catch (TimeoutException)
+                {
+                    return true;
+                }
+            });
         }
 
         /// <summary>Una cartella nuova come ProgramData, anche per i processi figli.</summary>

@@ -48,6 +48,7 @@ namespace it.dratefen.vpnbox.tests
             //  --uninstall ferma il servizio (sc stop) e lo cancella.
             Assert.Equal(0, Run("mono", "\"" + EXE + "\" --uninstall"));
             Assert.True(Broker.Until(() => File.Exists(ServiceLog.File()) && File.ReadAllText(ServiceLog.File()).Contains("GarneNia: arresto")));
+            Assert.True(Broker.Closed());
             Assert.NotEqual(0, Run("mono", "\"" + EXE + "\" --uninstall"));
 
             Assert.Equal(0, Run("mono", "\"" + EXE + "\" --remove-adapters"));
