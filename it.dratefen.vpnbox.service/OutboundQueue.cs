@@ -71,7 +71,7 @@ namespace it.dratefen.vpnbox.service
                     return;
                 }
 
-                if (this.queue.Count >= MAX_PENDING && message.Type == "EVT" && message.Command == "LOG")
+                if (this.queue.Count >= MAX_PENDING && message.Type == Ipc.EVENT && message.Command == Ipc.EVENT_LOG)
                 {
                     this.dropped++;
                     return;

@@ -88,7 +88,7 @@ namespace it.dratefen.vpnbox.service
             //  Il pipe e' fermo in un accept(): una connessione di servizio lo sblocca
             try
             {
-                using (NamedPipeClientStream dummy = new NamedPipeClientStream(".", "DRATEFEN_VPN_BROKER_V1", PipeDirection.InOut))
+                using (NamedPipeClientStream dummy = new NamedPipeClientStream(".", Ipc.PIPE_NAME, PipeDirection.InOut))
                 {
                     dummy.Connect(500);
                 }
@@ -106,7 +106,7 @@ namespace it.dratefen.vpnbox.service
                 try
                 {
                     pipe = new NamedPipeServerStream(
-                        "DRATEFEN_VPN_BROKER_V1",
+                        Ipc.PIPE_NAME,
                         PipeDirection.InOut,
                         MAX_INSTANCES,
                         PipeTransmissionMode.Byte,
@@ -177,7 +177,7 @@ namespace it.dratefen.vpnbox.service
                         string reason;
                         if (!PipeAuthorization.Authorize(pipe, this.config, out reason))
                         {
-                            channel.Write(IpcMessage.Fail(request.Id, "ACCESS_DENIED"));
+                            channel.Write(IpcMessage.Fail(request.Id, Ipc.ERROR_DENIED));
                             break;
                         }
                         authorized = true;
@@ -193,9 +193,9 @@ namespace it.dratefen.vpnbox.service
                     }
 
                     if (request.Version != 0
-                        && request.Version != 1)
+                        && request.Version != Ipc.PROTOCOL_VERSION)
                     {
-                        outbound.Enqueue(IpcMessage.Fail(request.Id, "PROTOCOL_MISMATCH"));
+                        outbound.Enqueue(IpcMessage.Fail(request.Id, Ipc.ERROR_PROTOCOL));
                         break;
                     }
 
@@ -280,19 +280,19 @@ namespace it.dratefen.vpnbox.service
             {
                 switch (request.Command)
                 {
-                    case "HELLO":
+                    case Ipc.HELLO:
                     {
                         IpcMessage hello = IpcMessage.Success(request.Id);
                         hello.Text = "GarneNia";
                         return hello;
                     }
 
-                    case "ATTACH":
+                    case Ipc.ATTACH:
                         lock (this.sync)
                         {
                             if (this.leaseOwner != null && this.leaseOwner != request.Text)
                             {
-                                IpcMessage busy = IpcMessage.Fail(request.Id, "TUNNEL_BUSY");
+                                IpcMessage busy = IpcMessage.Fail(request.Id, Ipc.ERROR_BUSY);
                                 busy.Text = this.leaseOwner;
                                 return busy;
                             }
@@ -301,7 +301,7 @@ namespace it.dratefen.vpnbox.service
                         }
                         return IpcMessage.Success(request.Id);
 
-                    case "DETACH":
+                    case Ipc.DETACH:
                         lock (this.sync)
                         {
                             if (this.leaseOwner == request.Text)
@@ -311,13 +311,13 @@ namespace it.dratefen.vpnbox.service
                         }
                         return IpcMessage.Success(request.Id);
 
-                    case "START_TUNNEL":
+                    case Ipc.START_TUNNEL:
                     {
                         TunnelSlot slot = ParseSlot(request.Slot);
                         TunnelSupervisor supervisor = this.Supervisor(slot);
                         if (supervisor.Running)
                         {
-                            IpcMessage busy = IpcMessage.Fail(request.Id, "TUNNEL_BUSY");
+                            IpcMessage busy = IpcMessage.Fail(request.Id, Ipc.ERROR_BUSY);
                             busy.Text = supervisor.Owner;   //  di chi e'
                             return busy;
                         }
@@ -336,19 +336,19 @@ namespace it.dratefen.vpnbox.service
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "STOP_TUNNEL":
+                    case Ipc.STOP_TUNNEL:
                     {
                         this.Supervisor(ParseSlot(request.Slot)).Stop(true);
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "RESTART_TUNNEL":
+                    case Ipc.RESTART_TUNNEL:
                     {
                         this.Supervisor(ParseSlot(request.Slot)).Restart();
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "GET_STATUS":
+                    case Ipc.GET_STATUS:
                     {
                         TunnelSupervisor supervisor = this.Supervisor(ParseSlot(request.Slot));
                         IpcMessage status = IpcMessage.Success(request.Id);
@@ -362,7 +362,7 @@ namespace it.dratefen.vpnbox.service
                     //  Il tunnel persistente e' il terzo slot, ma la sua procedura e' un'altra:
                     //  il profilo viene memorizzato PRIMA di essere avviato, cosi' da sopravvivere
                     //  a un riavvio del service.
-                    case "INSTALL_PERSISTENT":
+                    case Ipc.INSTALL_PERSISTENT:
                     {
                         TunnelSupervisor supervisor = this.Supervisor(TunnelSlot.Persistent);
                         if (supervisor.Running)
@@ -380,38 +380,38 @@ namespace it.dratefen.vpnbox.service
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "UNINSTALL_PERSISTENT":
+                    case Ipc.UNINSTALL_PERSISTENT:
                     {
                         this.Supervisor(TunnelSlot.Persistent).Stop(true);
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "IS_PERSISTENT_CONFIGURED":
+                    case Ipc.IS_PERSISTENT_CONFIGURED:
                     {
                         IpcMessage result = IpcMessage.Success(request.Id);
                         result.Flag = ConfigStore.HasProfile(TunnelSlot.Persistent);
                         return result;
                     }
 
-                    case "START_PERSISTENT":
+                    case Ipc.START_PERSISTENT:
                     {
                         this.Supervisor(TunnelSlot.Persistent).Start(null);
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "STOP_PERSISTENT":
+                    case Ipc.STOP_PERSISTENT:
                     {
                         this.Supervisor(TunnelSlot.Persistent).Stop(false);
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "RESTART_PERSISTENT":
+                    case Ipc.RESTART_PERSISTENT:
                     {
                         this.Supervisor(TunnelSlot.Persistent).Restart();
                         return IpcMessage.Success(request.Id);
                     }
 
-                    case "GET_PERSISTENT_STATE":
+                    case Ipc.GET_PERSISTENT_STATE:
                     {
                         TunnelSupervisor supervisor = this.Supervisor(TunnelSlot.Persistent);
                         IpcMessage state = IpcMessage.Success(request.Id);
@@ -420,7 +420,7 @@ namespace it.dratefen.vpnbox.service
                         return state;
                     }
 
-                    case "GET_LOG":
+                    case Ipc.GET_LOG:
                     {
                         IpcMessage log = IpcMessage.Success(request.Id);
                         log.Text = ConfigStore.ReadLog(String.IsNullOrEmpty(request.Slot) ? TunnelSlot.Persistent : ParseSlot(request.Slot));

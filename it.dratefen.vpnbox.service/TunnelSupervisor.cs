@@ -134,7 +134,7 @@ namespace it.dratefen.vpnbox.service
                 // Running takes sync again. Monitor locks are reentrant, so this does not block.
                 if (Running)
                 {
-                    throw new InvalidOperationException("TUNNEL_BUSY");
+                    throw new InvalidOperationException(Ipc.ERROR_BUSY);
                 }
 
                 string ovpn;
