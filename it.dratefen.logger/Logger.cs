@@ -3,15 +3,13 @@ using System.Text;
 
 namespace it.dratefen.logger
 {
-    /// <summary>Livello di una riga di log. INFORMATION e WARNING sono altri nomi di INFO e WARN.</summary>
+    /// <summary>Livello di una riga di log.</summary>
     public enum LogLevel
     {
         TRACE,
-        INFO,
-        WARN,
+        INFORMATION,
+        WARNING,
         ERROR,
-        INFORMATION = INFO,
-        WARNING = WARN,
     }
 
     /// <summary>
@@ -22,7 +20,7 @@ namespace it.dratefen.logger
     /// </summary>
     public static class Logger
     {
-        //  Un nome per livello: i sinonimi non devono cambiare la riga.
+        //  Il nome breve del livello nella riga.
         private static readonly string[] LEVEL_NAMES = { "TRACE", "INFO", "WARN", "ERROR" };
 
         private static readonly object sync = new object();

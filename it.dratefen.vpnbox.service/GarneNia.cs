@@ -23,7 +23,7 @@ namespace it.dratefen.vpnbox.service
 
         protected override void OnStart(string[] args)
         {
-            Logger.Add(LogLevel.INFO, "GarneNia: avvio", null);
+            Logger.Add(LogLevel.INFORMATION, "GarneNia: avvio", null);
             ConfigStore.EnsureLayout();
             ServiceLog.Start();
 
@@ -42,12 +42,12 @@ namespace it.dratefen.vpnbox.service
 
             this.broker = new PipeServer();
             this.broker.Start();
-            Logger.Add(LogLevel.INFO, "GarneNia: in ascolto", null);
+            Logger.Add(LogLevel.INFORMATION, "GarneNia: in ascolto", null);
         }
 
         protected override void OnStop()
         {
-            Logger.Add(LogLevel.INFO, "GarneNia: arresto", null);
+            Logger.Add(LogLevel.INFORMATION, "GarneNia: arresto", null);
             if (this.broker != null)
             {
                 this.broker.Stop();

@@ -76,7 +76,7 @@ namespace it.dratefen.vpnbox.service
             catch (Exception exception)
             {
                 //  Un'eccezione non gestita in un thread chiuderebbe il service.
-                Logger.Add(LogLevel.WARN, "LOG TAILER: lettura di " + this.path + " interrotta [" + exception.Message + "]", exception);
+                Logger.Add(LogLevel.WARNING, "LOG TAILER: lettura di " + this.path + " interrotta [" + exception.Message + "]", exception);
             }
             finally
             {

@@ -54,7 +54,7 @@ namespace it.dratefen.vpnbox.service
             {
                 try
                 {
-                    Logger.Add(LogLevel.INFO, "BROKER: avvio del tunnel persistente", null);
+                    Logger.Add(LogLevel.INFORMATION, "BROKER: avvio del tunnel persistente", null);
                     this.tunnels[TunnelSlot.Persistent].Start(null);
                 }
                 catch (Exception exception)

@@ -22,7 +22,7 @@ namespace it.dratefen.vpnbox.service
                 if (Array.IndexOf(List(), name) < 0)
                 {
                     Tapctl("create --name \"" + name + "\"");
-                    Logger.Add(LogLevel.INFO, "TAP: creato l'adattatore " + name, null);
+                    Logger.Add(LogLevel.INFORMATION, "TAP: creato l'adattatore " + name, null);
                 }
             }
             return name;
@@ -37,7 +37,7 @@ namespace it.dratefen.vpnbox.service
                     if (name.StartsWith(PREFIX, StringComparison.Ordinal))
                     {
                         Tapctl("delete \"" + name + "\"");
-                        Logger.Add(LogLevel.INFO, "TAP: rimosso l'adattatore " + name, null);
+                        Logger.Add(LogLevel.INFORMATION, "TAP: rimosso l'adattatore " + name, null);
                     }
                 }
             }

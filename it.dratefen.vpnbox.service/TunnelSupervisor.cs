@@ -277,7 +277,7 @@ namespace it.dratefen.vpnbox.service
             }
             catch (Exception e)
             {
-                Logger.Add(LogLevel.WARN, $"Stop tunnel {Slot} [{e.Message}]", e);
+                Logger.Add(LogLevel.WARNING, $"Stop tunnel {Slot} [{e.Message}]", e);
             }
             StopTailer();
             if (wipe)
@@ -473,7 +473,7 @@ namespace it.dratefen.vpnbox.service
             {
                 // If waiting or reading the exit code fails, the tunnel is reported as Failed. The
                 // finally block still releases the resources.
-                Logger.Add(LogLevel.WARN, $"Watch tunnel {Slot} [{e.Message}]", e);
+                Logger.Add(LogLevel.WARNING, $"Watch tunnel {Slot} [{e.Message}]", e);
                 PublishState(TunnelState.Failed);
             }
             finally
