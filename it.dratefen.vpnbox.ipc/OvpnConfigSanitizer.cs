@@ -86,20 +86,20 @@ namespace it.dratefen.vpnbox.ipc
         /// Direttiva = primo campo di una riga utile, senza l'eventuale prefisso "--".
         private static string Directive(string row)
         {
-            string t = row.Trim();
-            if (t.Length == 0 || t[0] == '#' || t[0] == ';')
+            string text = row.Trim();
+            if (text.Length == 0 || text[0] == '#' || text[0] == ';')
             {
                 return "";
             }
-            int sep = t.IndexOfAny(new char[] { ' ', '\t' });
-            string d = sep < 0 ? t : t.Substring(0, sep);
+            int sep = text.IndexOfAny(new char[] { ' ', '\t' });
+            string name = sep < 0 ? text : text.Substring(0, sep);
             //  Un nome tra virgolette e' lo stesso nome: OpenVPN le toglie.
-            if (t[0] == '"' || t[0] == '\'')
+            if (text[0] == '"' || text[0] == '\'')
             {
-                int end = t.IndexOf(t[0], 1);
-                d = end < 0 ? t.Substring(1) : t.Substring(1, end - 1);
+                int end = text.IndexOf(text[0], 1);
+                name = end < 0 ? text.Substring(1) : text.Substring(1, end - 1);
             }
-            return d.StartsWith("--") ? d.Substring(2) : d;
+            return name.StartsWith("--") ? name.Substring(2) : name;
         }
     }
 }
