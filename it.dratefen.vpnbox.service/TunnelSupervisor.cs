@@ -383,8 +383,7 @@ namespace it.dratefen.vpnbox.service
                 // used. If that is not found either, the value stays 0.0.0.0.
                 if (Ip == "0.0.0.0")
                 {
-                    string adapterIp = AdapterIp(adapter);
-                    Ip = adapterIp ?? "0.0.0.0";
+                    Ip = AdapterIp(adapter) ?? "0.0.0.0";
                 }
                 PublishState(TunnelState.Connected);
             }
